@@ -309,7 +309,7 @@ static async Task WriteResponse(Stream stream, int status, string text, string m
     var bodyBytes = Encoding.UTF8.GetBytes(text);
     // Any status not listed gets the reason phrase "Error".
     var reason = status switch { 200 => "OK", 400 => "Bad Request", 403 => "Forbidden", 404 => "Not Found", 405 => "Method Not Allowed", 413 => "Content Too Large", 422 => "Unprocessable Content", _ => "Error" };
-    var websiteHeaders = allowWebsite ? "Access-Control-Allow-Origin: https://website.example\r\nVary: Origin\r\nAccess-Control-Allow-Methods: POST, OPTIONS\r\nAccess-Control-Allow-Headers: Content-Type, X-LanvaZa-Website\r\n" : "";
+    var websiteHeaders = allowWebsite ? WebsiteReplayConnection.CorsHeaders : "";
     byte[] head = Encoding.ASCII.GetBytes($"HTTP/1.1 {status} {reason}\r\nContent-Type: {mime}; charset=utf-8\r\nContent-Length: {bodyBytes.Length}\r\nCache-Control: no-store\r\nX-Content-Type-Options: nosniff\r\nX-Frame-Options: DENY\r\nReferrer-Policy: no-referrer\r\n{websiteHeaders}Connection: close\r\n\r\n");
     await stream.WriteAsync(head);
     await stream.WriteAsync(bodyBytes);

@@ -15,10 +15,9 @@ function say(text) {
   log.prepend(el('li', text));
 }
 
-function el(tag, text, className) {
+function el(tag, text) {
   const node = document.createElement(tag);
   if (text !== undefined) node.textContent = text;
-  if (className) node.className = className;
   return node;
 }
 
@@ -70,12 +69,13 @@ function show(analysis) {
   const name = Object.fromEntries(analysis.players.map(player => [player.id, player.name]));
   const stats = analysis.matchStats;
   const chests = analysis.chestTracking;
+  const chestImage = el('img');
+  chestImage.src = 'chest-glow-cyan.png';
+  chestImage.alt = '';
   const chestLine = el('p');
-  chestLine.append(el('img'), `${chests.observedOpenings ?? 0} chests opened: ` +
+  chestLine.append(chestImage, `${chests.observedOpenings ?? 0} chests opened: ` +
     (Object.entries(chests.byKind).map(([kind, count]) => `${kind} ${count}`).join(', ') || 'none') +
     ` (${chests.initiallyLootedExcluded} already looted when first seen, not counted)`);
-  chestLine.firstChild.src = 'chest-glow-cyan.png';
-  chestLine.firstChild.alt = '';
   const fights = [
     ...analysis.events.map(event => [event.time, 'Elimination', name[event.killer], name[event.victim], event.weapon]),
     ...analysis.knocks.map(knock => [knock.time, 'Knock', name[knock.killer], name[knock.victim], knock.weapon])

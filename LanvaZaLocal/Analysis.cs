@@ -34,7 +34,7 @@ internal static class Analysis
         // divided by 1000 before comparing with the cutoff in seconds. Entries with the same
         // victim, eliminator and StartTime collapse into the earliest one.
         var retained = eliminations.Where(e => !e.Knocked && e.Info.StartTime / 1000.0 <= cutoff).OrderBy(e => e.Info.StartTime)
-            .GroupBy(e => (e.Eliminated, e.Eliminator, second: e.Info.StartTime)).Select(g => g.First()).ToList();
+            .GroupBy(e => (e.Eliminated, e.Eliminator, e.Info.StartTime)).Select(g => g.First()).ToList();
         // Kept only when both sides resolve, so unresolvedEvents is retained.Count minus
         // mapped.Count.
         var mapped = retained.Where(e => Find(e.Eliminator) != null && Find(e.Eliminated) != null).ToList();
@@ -65,7 +65,7 @@ internal static class Analysis
                 teamHistory = reader.TeamHistory.TryGetValue(p, out var h) ? h.Select(t => new { time = t.Time, team = t.Team.ToString() }).ToArray() : Array.Empty<object>(),
                 placement = reader.Placements.TryGetValue(p, out var pl) && pl.Time <= cutoff ? pl.Position : (int?)null, death = retained.Where(e => Eq(e.Eliminated, p.EpicId) || Eq(e.Eliminated, p.BotId)).Select(e => (double?)e.Info.StartTime / 1000).FirstOrDefault() }),
             knocks = eliminations.Where(e => e.Knocked && e.Info.StartTime / 1000.0 <= cutoff && Find(e.Eliminator) != null && Find(e.Eliminated) != null).OrderBy(e => e.Info.StartTime)
-                .GroupBy(e => (e.Eliminated, e.Eliminator, second: e.Info.StartTime)).Select(g => g.First())
+                .GroupBy(e => (e.Eliminated, e.Eliminator, e.Info.StartTime)).Select(g => g.First())
                 .Select(e => new { time = (double)e.Info.StartTime / 1000, killer = Id(Find(e.Eliminator)), victim = Id(Find(e.Eliminated)), weapon = "Weapon code " + e.GunType }),
             events = mapped.Select(e => new { time = (double)e.Info.StartTime / 1000, killer = Id(Find(e.Eliminator)), victim = Id(Find(e.Eliminated)), weapon = "Weapon code " + e.GunType }),
             coverage = new { cutoffReason = "recording-end", version = replay.Header.Branch, cutoffConfirmed = true, cutoffSeconds = cutoff, deathSignalFrameSeconds = reader.LastTime, eliminationEvents = retained.Count, mappedEvents = mapped.Count, unresolvedEvents = retained.Count - mapped.Count, opponentBotCount = (int?)null, elapsedMs = timer.ElapsedMilliseconds, notes = "Analysis includes the complete recorded session, including spectating and reboots. The boundary is the last decoded gameplay frame, not a verified lobby-return signal. AI flags include NPCs; hiring is not inferred. Team histories record changes during the session. Names and platforms are shown only as recorded in this replay; anonymous-in-game flags are retained. No external identity lookups are performed." }

@@ -62,7 +62,7 @@ catch
 }
 
 DesktopReplayWatch desktopWatch = new(null);
-WebsiteReplayConnection websiteWatch = new(null);
+WebsiteReplayConnection websiteConnection = new(null);
 
 while (true)
 {
@@ -117,7 +117,7 @@ while (true)
         // replies can carry the website CORS headers.
         if (WebsiteReplayConnection.Handles(url.AbsolutePath))
         {
-            var reply = await websiteWatch.Handle(method, url.AbsolutePath, headers, socket, timeout.Token);
+            var reply = await websiteConnection.Handle(method, url.AbsolutePath, headers, socket, timeout.Token);
             await WriteResponse(socket, reply.Status, reply.Json, "application/json", reply.AllowWebsite);
             continue;
         }
@@ -179,7 +179,7 @@ while (true)
         }
         if (url.AbsolutePath == "/api/website-pair")
         {
-            await WriteResponse(socket, 200, websiteWatch.IssuePairingCode(), "application/json");
+            await WriteResponse(socket, 200, websiteConnection.IssuePairingCode(), "application/json");
             continue;
         }
 
@@ -219,7 +219,7 @@ while (true)
                     await WriteResponse(socket, 404, "Not found.");
                     continue;
                 }
-                await WriteResponse(socket, 200, JsonSerializer.Serialize<object>(result), "application/json");
+                await WriteResponse(socket, 200, JsonSerializer.Serialize(result), "application/json");
             }
             catch (Exception ex)
             {

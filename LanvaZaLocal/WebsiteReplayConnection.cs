@@ -6,7 +6,7 @@ using System.Text.Json;
 internal sealed class WebsiteReplayConnection
 {
     public const string Website = "https://workspace.example";
-    public const string CorsHeaders = "Access-Control-Allow-Origin: https://workspace.example\r\nVary: Origin\r\nAccess-Control-Allow-Methods: POST, OPTIONS\r\nAccess-Control-Allow-Headers: Content-Type, X-LanvaZa-Website\r\n";
+    public const string CorsHeaders = $"Access-Control-Allow-Origin: {Website}\r\nVary: Origin\r\nAccess-Control-Allow-Methods: POST, OPTIONS\r\nAccess-Control-Allow-Headers: Content-Type, X-LanvaZa-Website\r\n";
 
     private const string Connect = "/api/website/connect";
     private const string Poll = "/api/website/poll";
@@ -60,11 +60,10 @@ internal sealed class WebsiteReplayConnection
         if (!Matches(candidate, sessionToken)) return Error(403, "Connection expired. Pair the local decoder again.", true);
         if (path == Disconnect) { sessionToken = null; pendingImport = null; watcher.Stop(); return Ok(new { status = "stopped" }); }
 
-        int length;
         try
         {
             // Chunked bodies are refused; only a declared length of 1 to 4096 bytes is read.
-            if (headers.ContainsKey("Transfer-Encoding") || !int.TryParse(headers.GetValueOrDefault("Content-Length"), out length) || length <= 0 || length > 4096) return Error(400, "Invalid watcher request.", true);
+            if (headers.ContainsKey("Transfer-Encoding") || !int.TryParse(headers.GetValueOrDefault("Content-Length"), out var length) || length <= 0 || length > 4096) return Error(400, "Invalid watcher request.", true);
             byte[] body = new byte[length];
             await stream.ReadExactlyAsync(body, cancellationToken);
             string[]? hashes = JsonSerializer.Deserialize<string[]>(body);
